@@ -5,11 +5,9 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using System.Xml.Serialization;
 using System.Drawing;
-using Microsoft.SharePoint.Utilities;
 
 namespace CalendarWebpart
 {
