@@ -163,7 +163,7 @@ namespace CalendarWebpart
 
                     //  Get items for the specified date
                     string safeDateField = System.Security.SecurityElement.Escape(dateField);
-                    SPQuery query = new SPQuery(); ;
+                    SPQuery query = new SPQuery();
                     query.Query = "" +
                         "<Where>" +
                             "<And>" +
